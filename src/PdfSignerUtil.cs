@@ -1296,7 +1296,7 @@ namespace DravaTo
                 IExternalSignature pks = new DotNetTokenSignature(privateKey, "SHA-256");
                 // The timestamp request uses SHA-256, and 4096 is the estimated token size in
                 // bytes.
-                ITSAClient tsaClient = new TSAClientBouncyCastle("http://tsa.ca.gov.vn", null, null, 4096, "SHA-256");
+                ITSAClient tsaClient = new TSAClientBouncyCastle(System.Configuration.ConfigurationManager.AppSettings["TsaUrl"], null, null, 4096, "SHA-256");
 
                 string tempDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

@@ -992,7 +992,7 @@ namespace DravaTo
 
                 var buf = new byte[ContentTicketPartBytes];
                 var filePath = entry.Path;
-                await using (var fs = File.OpenRead(filePath))
+                using (var fs = File.OpenRead(filePath))
                 {
                     for (int i = 0; i < parts.Count; i++)
                     {

@@ -1,0 +1,7 @@
+namespace DravaTo.Model;
+
+public class SignHashRequest
+{
+    public string DataToBeSigned { get; set; }
+    public string Thumbprint { get; set; }
+}

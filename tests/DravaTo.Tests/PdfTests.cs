@@ -51,6 +51,7 @@ public class PdfTests
     public void SignPdfMultiple_SecondSignatureKeepsTheFirstValid_AndPdfAGainsAnOutputIntent()
     {
         var once = Sign(TestFiles.WritePdf(new[] { 0 }, pdfA: true), new List<SignatureInfo>());
+        Thread.Sleep(1100); // the field name holds the signing time to the second
         var twice = Sign(once, new List<SignatureInfo>());
 
         var reader = new ITP.PdfReader(twice);

@@ -24,8 +24,8 @@ public class ProgramTests
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
         try
         {
-            var response = await http.PostAsync("http://127.0.0.1:9790/ping", new StringContent(""));
-            return (await response.Content.ReadAsStringAsync()).Contains("DravaTo đã được cài đặt");
+            var response = await http.PostAsync("http://127.0.0.1:9790/ping", new StringContent("{}"));
+            return (string)System.Text.Json.Nodes.JsonNode.Parse(await response.Content.ReadAsStringAsync())["message"] == "DravaTo đã được cài đặt";
         }
         catch (HttpRequestException)
         {
@@ -48,7 +48,7 @@ public class ProgramTests
         using var tray = Process.Start("trayer", "--edge bottom --align right --widthtype request --height 32");
         using var program = Process.Start(new ProcessStartInfo("mono", "DravaTo.exe")
         {
-            WorkingDirectory = Path.GetDirectoryName(typeof(SignerService).Assembly.Location),
+            WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
             UseShellExecute = false
         });
         try
@@ -59,7 +59,7 @@ public class ProgramTests
             Thread.Sleep(1000);
 
             ChooseFromTrayMenu("Down Return");
-            Assert.NotEmpty(Run("timeout", "10 xdotool search --sync --name \"DravaTo — Nhật ký\""));
+            Assert.NotEmpty(Run("timeout", "10 xdotool search --sync --name \"Signing Service\""));
 
             ChooseFromTrayMenu("Up Return");
             Assert.True(program.WaitForExit(15000));

@@ -172,7 +172,7 @@ public class ServiceTests
         Assert.StartsWith("Cần 1 mảnh", (string)tooMany["message"]);
         Assert.StartsWith("Danh sách mảnh không liên tục", (string)gap["message"]);
         Assert.StartsWith("Không tìm thấy tệp đã ký", (string)unknown["message"]);
-        Assert.False(new[] { tooMany, gap, unknown }.Any(a => (bool)a["success"]));
+        Assert.All(new[] { tooMany, gap, unknown }, a => Assert.False((bool)a["success"]));
         Assert.False(Directory.Exists(Path.Combine(_service.StorageDir, "refused")));
     }
 }

@@ -14,10 +14,7 @@ public class PdfReader : IDisposable
 {
     internal readonly TS.PdfReader Reader;
 
-    public PdfReader(string filename)
-    {
-        Reader = new TS.PdfReader(filename);
-    }
+    public PdfReader(string filename) => Reader = new TS.PdfReader(filename);
 
     public void Dispose() => Reader.Close();
 }
@@ -27,10 +24,7 @@ public class PdfWriter : IDisposable
 {
     internal readonly Stream Stream;
 
-    public PdfWriter(Stream stream)
-    {
-        Stream = stream ?? throw new ArgumentNullException(nameof(stream));
-    }
+    public PdfWriter(Stream stream) => Stream = stream ?? throw new ArgumentNullException(nameof(stream));
 
     public PdfWriter(string filename) : this(new FileStream(filename, FileMode.Create, FileAccess.Write)) { }
 
@@ -66,19 +60,15 @@ public class PdfDocument : IDisposable
     private readonly bool ownsStamper;
     private bool closed;
 
-    public PdfDocument(PdfReader reader)
-    {
-        Reader = reader.Reader;
-    }
+    public PdfDocument(PdfReader reader) => Reader = reader.Reader;
 
     public PdfDocument(PdfReader reader, PdfWriter writer) : this(reader, writer, new StampingProperties()) { }
 
     public PdfDocument(PdfReader reader, PdfWriter writer, StampingProperties properties)
     {
         Reader = reader.Reader;
-        bool append = properties?.Append == true;
-        CheckAppendable(Reader, append);
-        Stamper = new TS.PdfStamper(Reader, writer.Stream, '\0', append);
+        CheckAppendable(Reader, properties.Append);
+        Stamper = new TS.PdfStamper(Reader, writer.Stream, '\0', properties.Append);
         ownsStamper = true;
     }
 
@@ -258,8 +248,6 @@ public class PdfName : PdfObject
     public override bool Equals(object obj) => obj is PdfName other && Name.Equals(other.Name);
 
     public override int GetHashCode() => Name.GetHashCode();
-
-    public override string ToString() => Name.ToString();
 }
 
 public class PdfBoolean : PdfObject
@@ -287,48 +275,35 @@ public class PdfOutputIntent
 
     public PdfOutputIntent(string outputConditionIdentifier, string outputCondition, string registryName, string info, Stream iccStream)
     {
-        void PutString(TS.PdfName key, string value)
-        {
-            if (value != null)
-            {
-                Dict.Put(key, new TS.PdfString(value));
-            }
-        }
-
         Dict.Put(TS.PdfName.S, TS.PdfName.GtsPdfa1);
-        PutString(TS.PdfName.Outputconditionidentifier, outputConditionIdentifier);
-        PutString(TS.PdfName.Outputcondition, outputCondition);
-        PutString(TS.PdfName.Registryname, registryName);
-        PutString(TS.PdfName.Info, info);
+        Dict.Put(TS.PdfName.Outputconditionidentifier, Text(outputConditionIdentifier));
+        Dict.Put(TS.PdfName.Outputcondition, Text(outputCondition));
+        Dict.Put(TS.PdfName.Registryname, Text(registryName));
+        Dict.Put(TS.PdfName.Info, Text(info));
         using var buffer = new MemoryStream();
         iccStream.CopyTo(buffer);
         IccBytes = buffer.ToArray();
     }
+
+    // A null value leaves the entry out.
+    private static TS.PdfString Text(string value) => value == null ? null : new TS.PdfString(value);
 }
 
 /// <summary>PDF/A part and conformance letter, as declared in the XMP metadata.</summary>
 public sealed class PdfAConformanceLevel
 {
-    private readonly string part, conformance;
+    private readonly string name;
 
-    private PdfAConformanceLevel(string part, string conformance)
-    {
-        this.part = part;
-        this.conformance = conformance;
-    }
+    private PdfAConformanceLevel(string name) => this.name = name;
 
-    public override string ToString() => "PDF/A-" + part + conformance.ToLowerInvariant();
+    public override string ToString() => name;
 
     /// <summary>Reads pdfaid:part (attribute or element form); null when it is absent.</summary>
     internal static PdfAConformanceLevel FromXmp(byte[] xmp)
     {
-        if (xmp == null)
-        {
-            return null;
-        }
-        string text = System.Text.Encoding.UTF8.GetString(xmp);
+        string text = xmp == null ? "" : System.Text.Encoding.UTF8.GetString(xmp);
         string Find(string key) => Regex.Match(text, @"pdfaid:" + key + @"\s*(?:=\s*[""']|>)\s*([^""'<\s]+)").Groups[1].Value;
-        string found = Find("part");
-        return found.Length == 0 ? null : new PdfAConformanceLevel(found, Find("conformance"));
+        string part = Find("part");
+        return part.Length == 0 ? null : new PdfAConformanceLevel("PDF/A-" + part + Find("conformance"));
     }
 }

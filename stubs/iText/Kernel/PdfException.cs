@@ -5,6 +5,4 @@ namespace iText.Kernel.Exceptions;
 public class PdfException : Exception
 {
     public PdfException(string message) : base(message) { }
-
-    public PdfException(string message, Exception cause) : base(message, cause) { }
 }

@@ -60,6 +60,8 @@ public class PdfFormXObject
 /// <summary>An image XObject; written when a PdfCanvas draws it.</summary>
 public class PdfImageXObject
 {
+    private static readonly TS.PdfName[] PreviewOnly = { TS.PdfName.TYPE, TS.PdfName.Subtype, TS.PdfName.Smask, TS.PdfName.Mask };
+
     internal readonly iTextSharp.text.Image Image;
     private readonly PdfDictionary dictionary;
 
@@ -69,11 +71,12 @@ public class PdfImageXObject
         // A preview of the image dictionary, so that ContainsKey answers as for the written image.
         var preview = new TS.PdfDictionary(TS.PdfName.Xobject);
         preview.Put(TS.PdfName.Subtype, TS.PdfName.Image);
-        if (Image.ImageMask is { } mask)
+        if (Image.ImageMask != null)
         {
-            preview.Put(mask.Smask ? TS.PdfName.Smask : TS.PdfName.Mask, TS.PdfNull.Pdfnull);
+            // Only a marker (iTextSharp drops null values); the real reference is written with the image.
+            preview.Put(Image.Smask ? TS.PdfName.Smask : TS.PdfName.Mask, TS.PdfBoolean.Pdftrue);
         }
-        dictionary = new PdfDictionary(preview) { Owner = this };
+        dictionary = new PdfDictionary(preview);
     }
 
     /// <summary>/Interpolate and other entries put here go into the written image dictionary.</summary>
@@ -90,7 +93,7 @@ public class PdfImageXObject
                 Image.Interpolation = value is TS.PdfBoolean { BooleanValue: true };
             }
             // Additional is merged into the image dictionary (by iTextSharp, for decoded images).
-            if (!value.IsNull() && !key.Equals(TS.PdfName.TYPE) && !key.Equals(TS.PdfName.Subtype))
+            if (!PreviewOnly.Contains(key))
             {
                 (Image.Additional ??= new TS.PdfDictionary()).Put(key, value);
             }

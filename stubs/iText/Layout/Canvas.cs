@@ -33,12 +33,13 @@ public class Canvas : IDisposable
         var font = new iTextSharp.text.Font(baseFont, paragraph.FontSize);
         float leading = paragraph.FontSize * LeadingFactor;
 
-        ColumnTextAt(float shift, out TS.ColumnText column)
+        TS.ColumnText Column(float down)
         {
-            column = new TS.ColumnText(pdfCanvas.Content);
+            var column = new TS.ColumnText(pdfCanvas.Content);
             column.SetSimpleColumn(new iTextSharp.text.Phrase(paragraph.Text, font),
-                area.GetLeft(), area.GetBottom() - shift, area.GetRight(), area.GetTop() - shift,
+                area.GetLeft(), area.GetBottom() - down, area.GetRight(), area.GetTop() - down,
                 leading, iTextSharp.text.Element.ALIGN_LEFT);
+            return column;
         }
 
         float shift = 0;
@@ -46,15 +47,14 @@ public class Canvas : IDisposable
         {
             // A dry run finds the last baseline; the block then moves down until its
             // descender touches the bottom edge.
-            ColumnTextAt(0, out var dryRun);
+            var dryRun = Column(0);
             if (!TS.ColumnText.HasMoreText(dryRun.Go(true)))
             {
                 float descent = -baseFont.GetFontDescriptor(TS.BaseFont.DESCENT, paragraph.FontSize);
                 shift = Math.Max(0, dryRun.YLine - descent - area.GetBottom());
             }
         }
-        ColumnTextAt(shift, out var column);
-        column.Go();
+        Column(shift).Go();
         return this;
     }
 

@@ -35,7 +35,7 @@ public class ProgramTests
 
     private static void ChooseFromTrayMenu(string keys)
     {
-        var geometry = Run("xdotool", "search --sync --name ^panel$ getwindowgeometry --shell")
+        var geometry = Run("timeout", "10 xdotool search --sync --name ^panel$ getwindowgeometry --shell")
             .Split('\n').Select(l => l.Split('=')).ToDictionary(p => p[0], p => int.Parse(p[1]));
         Run("xdotool", $"mousemove {geometry["X"] + geometry["WIDTH"] / 2} {geometry["Y"] + geometry["HEIGHT"] / 2} click 3");
         Thread.Sleep(700);

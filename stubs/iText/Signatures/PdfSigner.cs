@@ -8,10 +8,9 @@ using TS = iTextSharp.text.pdf;
 
 namespace iText.Signatures;
 
-/// <summary>Not supported by this stand-in; callers pass null.</summary>
+/// <summary>CRL and OCSP data are not embedded by this stand-in; callers pass null.</summary>
 public interface ICrlClient { }
 
-/// <summary>Not supported by this stand-in; callers pass null.</summary>
 public interface IOcspClient { }
 
 public class PdfSigner
@@ -26,7 +25,6 @@ public class PdfSigner
     private readonly PdfADocument document;
     private readonly PdfSignatureAppearance appearance = new();
     private string fieldName;
-    private bool closed;
 
     /// <summary>
     /// Prepares signing of the reader's document into the stream. GetDocument() is the document
@@ -54,15 +52,6 @@ public class PdfSigner
         ICollection<ICrlClient> crlList, IOcspClient ocspClient, ITSAClient tsaClient,
         int estimatedSize, CryptoStandard sigtype)
     {
-        if (closed)
-        {
-            throw new InvalidOperationException("This instance of PdfSigner has been already closed.");
-        }
-        if (crlList is { Count: > 0 } || ocspClient != null)
-        {
-            throw new NotSupportedException("CRL and OCSP embedding are not supported.");
-        }
-        closed = true;
         if (estimatedSize == 0)
         {
             estimatedSize = 8192 + chain.Sum(c => c.GetEncoded().Length)

@@ -22,15 +22,14 @@ public interface ITSAClient
 
 public class TSAClientBouncyCastle : ITSAClient
 {
-    private readonly string url, username, password, digestAlgorithm;
+    private readonly string url, digestAlgorithm;
     private readonly int tokenSizeEstimate;
 
     /// <param name="digestAlgorithm">Digest name, such as "SHA-256".</param>
+    /// <param name="username">Not used by this stand-in (no HTTP authentication).</param>
     public TSAClientBouncyCastle(string url, string username, string password, int tokSzEstimate, string digestAlgorithm)
     {
-        this.url = url ?? throw new ArgumentNullException(nameof(url), "No time-stamp authority URL.");
-        this.username = username;
-        this.password = password;
+        this.url = url;
         tokenSizeEstimate = tokSzEstimate;
         this.digestAlgorithm = digestAlgorithm;
     }
@@ -55,11 +54,6 @@ public class TSAClientBouncyCastle : ITSAClient
         http.Method = "POST";
         http.ContentType = "application/timestamp-query";
         http.ContentLength = requestBytes.Length;
-        if (!string.IsNullOrEmpty(username))
-        {
-            http.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(
-                System.Text.Encoding.UTF8.GetBytes(username + ":" + password));
-        }
         using (var body = http.GetRequestStream())
         {
             body.Write(requestBytes, 0, requestBytes.Length);

@@ -18,7 +18,7 @@ namespace DravaTo.Stubs;
 public static class StubServer
 {
     /// <summary>The TSA's self-signed certificate, made by Start.</summary>
-    public static X509Certificate TsaCertificate { get; private set; }
+    static X509Certificate TsaCertificate;
 
     static long serial;
 

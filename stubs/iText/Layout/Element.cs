@@ -10,7 +10,6 @@ public class Paragraph
     internal readonly string Text;
     internal PdfFont Font;
     internal float FontSize = 12;
-    internal TextAlignment? HorizontalAlignment;
     internal VerticalAlignment? VerticalAlignment;
 
     /// <summary>'\n' in the text starts a new line.</summary>
@@ -28,11 +27,8 @@ public class Paragraph
         return this;
     }
 
-    public Paragraph SetTextAlignment(TextAlignment alignment)
-    {
-        HorizontalAlignment = alignment;
-        return this;
-    }
+    /// <summary>LEFT, the only alignment there is here, is how Canvas lays lines out.</summary>
+    public Paragraph SetTextAlignment(TextAlignment alignment) => this;
 
     public Paragraph SetVerticalAlignment(VerticalAlignment alignment)
     {

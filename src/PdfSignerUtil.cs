@@ -1223,7 +1223,7 @@ namespace DravaTo
             {
                 // Tạo rectangle target
                 var destRect = new System.Drawing.Rectangle(0, 0, width, height);
-                var destImage = new System.Drawing.Bitmap(width, height);
+                using var destImage = new System.Drawing.Bitmap(width, height);
                 // The source DPI is carried over to the resized bitmap.
                 destImage.SetResolution(originalImage.HorizontalResolution, originalImage.VerticalResolution);
 

@@ -123,6 +123,13 @@ namespace DravaTo
                 HttpListenerContext context = await listener.GetContextAsync();
                 try
                 {
+                    string origin = context.Request.Headers["Origin"];
+                    if (origin != null && !(ConfigurationManager.AppSettings["AllowedOrigins"] ?? "").Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Contains(origin))
+                    {
+                        context.Response.StatusCode = 403;
+                        context.Response.Close();
+                        continue;
+                    }
                     context.Response.AddHeader("Access-Control-Allow-Origin", "*");
                     context.Response.AddHeader("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
                     context.Response.AddHeader("Access-Control-Allow-Headers", "*");
@@ -449,7 +456,8 @@ namespace DravaTo
                 string signerDN = signerCert?.SubjectDN?.ToString() ?? "Unknown";
 
                 int rev = signUtil.GetRevision(name);
-                if (rev <= 0 || rev > totalRevisions)
+                if (rev <= 0 || rev > totalRevisions || !pkcs7.VerifySignatureIntegrityAndAuthenticity()
+                    || (rev == signatureNames.Count && !signUtil.SignatureCoversWholeDocument(name)))
                 {
                     result.IsAllValid = false;
                     result.InvalidSignatures.Add(new InvalidSignatureInfo
@@ -681,7 +689,8 @@ namespace DravaTo
                         bool outputRegistered = false;
                         try
                         {
-                            if (!File.Exists(sourcePath))
+                            if (!File.Exists(sourcePath) || !Path.GetFullPath(sourcePath).StartsWith(
+                                Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                             {
                                 Log.Warning("Không tìm thấy tệp cần ký: {File}", Path.GetFileName(sourcePath));
                                 results.Add(new { success = false, message = "Không tìm thấy file: " + sourcePath, code = signFile.Code });

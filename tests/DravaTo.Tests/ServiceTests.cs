@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
@@ -11,6 +12,7 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Xunit;
+using ITP = iTextSharp.text.pdf;
 
 namespace DravaTo.Tests;
 
@@ -32,12 +34,20 @@ public class ServiceTests
         await _service.PostAsync("sign-pdf", new { fileBase64 = Convert.ToBase64String(pdf), fileName = "a.pdf", listSignatureInfo = stamps });
 
     [Fact]
-    public async Task Ping_AnswersInstalled()
+    public async Task Ping_AnswersInstalled_OnlyToAllowedOrigins()
     {
         var answer = await _service.PostAsync("ping", new { });
+        async Task<HttpStatusCode> FromOrigin(string origin)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "ping") { Content = new StringContent("{}") };
+            request.Headers.Add("Origin", origin);
+            return (await _service.Http.SendAsync(request)).StatusCode;
+        }
 
         Assert.True((bool)answer["success"]);
         Assert.Equal("DravaTo đã được cài đặt", (string)answer["message"]);
+        Assert.Equal(HttpStatusCode.OK, await FromOrigin("https://vanban.example"));
+        Assert.Equal(HttpStatusCode.Forbidden, await FromOrigin("https://khac.example"));
     }
 
     [Fact]
@@ -86,25 +96,30 @@ public class ServiceTests
     [Fact]
     public async Task SignPdf_SeveralFiles_AnswersPerFile()
     {
-        var first = TestFiles.WritePdf(new[] { 0 });
-        var second = TestFiles.WritePdf(new[] { 0, 90 });
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var first = TestFiles.WritePdf(new[] { 0 }, folder: home);
+        var second = TestFiles.WritePdf(new[] { 0, 90 }, folder: home);
+        var outsideHome = TestFiles.WritePdf(new[] { 0 });
 
         var answer = await _service.PostAsync("sign-pdf", new
         {
             isMultipleSign = true,
-            listSignFile = new[] { new { filePath = first, code = "A" }, new { filePath = second, code = "B" } },
+            listSignFile = new[] { new { filePath = first, code = "A" }, new { filePath = second, code = "B" }, new { filePath = outsideHome, code = "C" } },
             listSignatureInfo = new[] { Stamp("IMAGE", Convert.ToBase64String(TestFiles.Image())) }
         });
+        File.Delete(first);
+        File.Delete(second);
 
         var results = answer["data"].AsArray();
-        Assert.Equal(new[] { "A", "B" }, results.Select(r => (string)r["code"]));
-        Assert.All(results, r => Assert.True((bool)r["success"], (string)r["message"]));
+        Assert.Equal(new[] { "A", "B", "C" }, results.Select(r => (string)r["code"]));
+        Assert.All(results.Take(2), r => Assert.True((bool)r["success"], (string)r["message"]));
+        Assert.Equal("Không tìm thấy file: " + outsideHome, (string)results[2]["message"]);
         var signed = await _service.Http.GetByteArrayAsync("signed-file/" + (string)results[1]["signedFileId"]);
         Assert.Equal((long)results[1]["signedSize"], signed.Length);
     }
 
     [Fact]
-    public async Task SignPdf_RefusesUploadUrlAndInputWithUntrustedSignature()
+    public async Task SignPdf_RefusesUploadUrlAndInputWithUntrustedOrModifiedSignature()
     {
         var withUrl = await _service.PostAsync("sign-pdf", new { fileBase64 = "JVBERi0=", uploadUrl = "http://127.0.0.1:9792/x" });
         Assert.False((bool)withUrl["success"]);
@@ -131,6 +146,21 @@ public class ServiceTests
 
         Assert.False((bool)answer["success"]);
         Assert.Contains("Chuỗi chứng thư không tin cậy", (string)answer["message"]);
+
+        // Signed by the token, then changed inside the signed bytes, or by a later revision.
+        var signed = await _service.Http.GetByteArrayAsync("signed-file/" + (string)(await SignAsync(TestFiles.Pdf(new[] { 0 }), Stamp()))["signedFileId"]);
+        var changedBytes = (byte[])signed.Clone();
+        changedBytes[7]++;
+        var changedLater = new MemoryStream();
+        var stamper = new ITP.PdfStamper(new ITP.PdfReader(signed), changedLater, '\0', true);
+        stamper.MoreInfo = new System.util.NullValueDictionary<string, string> { ["Title"] = "Đã sửa" };
+        stamper.Close();
+        foreach (var changed in new[] { changedBytes, changedLater.ToArray() })
+        {
+            var refused = await SignAsync(changed, Stamp());
+            Assert.False((bool)refused["success"]);
+            Assert.Contains("Tài liệu đã bị thay đổi sau khi ký", (string)refused["message"]);
+        }
     }
 
     [Fact]

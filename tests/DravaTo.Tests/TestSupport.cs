@@ -56,8 +56,8 @@ internal static class TestFiles
             .Single(c => c.HasPrivateKey && c.Issuer.Contains("Ban Cơ yếu Chính phủ"));
     }
 
-    public static string NewPath(string suffix = ".pdf") =>
-        Path.Combine(Path.GetTempPath(), "dravato-test-" + Guid.NewGuid().ToString("N") + suffix);
+    public static string NewPath(string suffix = ".pdf", string folder = null) =>
+        Path.Combine(folder ?? Path.GetTempPath(), "dravato-test-" + Guid.NewGuid().ToString("N") + suffix);
 
     /// <summary>
     /// A PDF with a 600x800 page for each rotation given, optionally padded with an unreferenced
@@ -99,9 +99,9 @@ internal static class TestFiles
         return output.ToArray();
     }
 
-    public static string WritePdf(int[] rotations, int padding = 0, bool pdfA = false)
+    public static string WritePdf(int[] rotations, int padding = 0, bool pdfA = false, string folder = null)
     {
-        var path = NewPath();
+        var path = NewPath(folder: folder);
         File.WriteAllBytes(path, Pdf(rotations, padding, pdfA));
         return path;
     }

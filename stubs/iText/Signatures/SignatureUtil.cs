@@ -21,6 +21,9 @@ public class SignatureUtil
     /// <summary>The revision (1-based) that the named signature covers.</summary>
     public int GetRevision(string field) => fields.GetRevision(field);
 
+    /// <summary>Whether the signature's byte range reaches the end of the file.</summary>
+    public bool SignatureCoversWholeDocument(string name) => fields.SignatureCoversWholeDocument(name);
+
     public PdfPKCS7 ReadSignatureData(string signatureFieldName) => new(fields.VerifySignature(signatureFieldName));
 }
 
@@ -38,4 +41,7 @@ public class PdfPKCS7
 
     /// <summary>The signature time-stamp token, or null.</summary>
     public TimeStampToken GetTimeStampToken() => pkcs7.TimeStampToken;
+
+    /// <summary>The signed bytes still hash to the signed digest, and the signature checks out.</summary>
+    public bool VerifySignatureIntegrityAndAuthenticity() => pkcs7.Verify();
 }

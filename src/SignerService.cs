@@ -264,16 +264,16 @@ namespace DravaTo
             }
             catch { }
 
-            var banCoYeuMobile = candidates.Where(IsBanCoYeu).ToList();
+            var banCoYeuCerts = candidates.Where(IsBanCoYeu).ToList();
 
-            if (!test && banCoYeuMobile.Count == 0)
+            if (!test && banCoYeuCerts.Count == 0)
                 return null;
 
-            if (banCoYeuMobile.Count == 1)
-                return banCoYeuMobile[0];
+            if (banCoYeuCerts.Count == 1)
+                return banCoYeuCerts[0];
 
             var displayList = new X509Certificate2Collection(
-                test ? candidates.ToArray() : banCoYeuMobile.ToArray()
+                test ? candidates.ToArray() : banCoYeuCerts.ToArray()
             );
 
             var selected = X509Certificate2UI.SelectFromCollection(
@@ -475,10 +475,10 @@ namespace DravaTo
                     verifyTime = pkcs7.GetTimeStampToken().TimeStampInfo.GenTime.ToUniversalTime();
                 }
 
-                var bcCert = new X509Certificate2(signerCert.GetEncoded());
+                var signerX509 = new X509Certificate2(signerCert.GetEncoded());
 
-                if (verifyTime < bcCert.NotBefore.ToUniversalTime() ||
-                    verifyTime > bcCert.NotAfter.ToUniversalTime())
+                if (verifyTime < signerX509.NotBefore.ToUniversalTime() ||
+                    verifyTime > signerX509.NotAfter.ToUniversalTime())
                 {
                     result.IsAllValid = false;
                     result.InvalidSignatures.Add(new InvalidSignatureInfo
@@ -499,7 +499,7 @@ namespace DravaTo
                     }
                 };
 
-                bool chainValid = chain.Build(bcCert);
+                bool chainValid = chain.Build(signerX509);
 
                 if (!chainValid)
                 {
@@ -857,7 +857,7 @@ namespace DravaTo
 
                 if (selected == null)
                 {
-                    selected = SelectCertificateWithWindowsUI(bool.TryParse(ConfigurationManager.AppSettings["IsTest"], out var isTest5) && isTest5);
+                    selected = SelectCertificateWithWindowsUI(bool.TryParse(ConfigurationManager.AppSettings["IsTest"], out var isTest) && isTest);
                 }
 
                 if (selected == null)

@@ -1000,8 +1000,7 @@ namespace DravaTo
                 }
 
                 var buf = new byte[ContentTicketPartBytes];
-                var filePath = entry.Path;
-                using (var fs = File.OpenRead(filePath))
+                using (var fs = File.OpenRead(entry.Path))
                 {
                     for (int i = 0; i < parts.Count; i++)
                     {
@@ -1013,7 +1012,7 @@ namespace DravaTo
                             return;
                         }
 
-                        int chunk = (int)Math.Min((long)ContentTicketPartBytes, size - offset);
+                        int chunk = (int)Math.Min(ContentTicketPartBytes, size - offset);
                         fs.Seek(offset, SeekOrigin.Begin);
 
                         int read = 0;

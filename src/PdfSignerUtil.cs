@@ -1019,19 +1019,19 @@ namespace DravaTo
             // nor IMAGE, so an image is still tried, but a missing one is not warned about.
             var type = sig.SignType?.ToUpperInvariant();
 
-            PdfFormXObject version = null;
+            PdfFormXObject appearance = null;
             if (type != "TEXT")
             {
-                version = TryCreateSharpImageForm(pdfDoc, sig.Base64Image,
+                appearance = TryCreateSharpImageForm(pdfDoc, sig.Base64Image,
                   index, boxW, boxH, type == "IMAGE", rotation);
             }
 
             // Không có ảnh thì vẽ tem chữ
-            if (version == null)
+            if (appearance == null)
             {
                 // The text form uses the PDF rectangle's size, while the image form is in pixel
                 // units. Either way the appearance box is fitted to the annotation rectangle.
-                version = new PdfFormXObject(new Rectangle(rect.GetWidth(), rect.GetHeight()));
+                appearance = new PdfFormXObject(new Rectangle(rect.GetWidth(), rect.GetHeight()));
                 string inner = displayText;
                 // An IMAGE stamp whose image failed and that has no text shows the certificate's
                 // simple name instead, so the stamp is not blank.
@@ -1043,21 +1043,21 @@ namespace DravaTo
                 // shows nothing.
                 if (!string.IsNullOrEmpty(inner))
                 {
-                    var versionCanvas = new PdfCanvas(version, pdfDoc);
-                    ApplyUprightTextTransform(versionCanvas, rotation, rect.GetWidth(), rect.GetHeight());
+                    var appearanceCanvas = new PdfCanvas(appearance, pdfDoc);
+                    ApplyUprightTextTransform(appearanceCanvas, rotation, rect.GetWidth(), rect.GetHeight());
                     var font = PdfFontFactory.CreateFont(Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "times.ttf"));
                     var fontSize = sig.FontSize > 0 ? sig.FontSize : 14;
                     // Text is laid out in the unrotated boxW x boxH, while the form has the
                     // rectangle's possibly swapped size. ApplyUprightTextTransform above
                     // reconciles the two, so both must use the same rotation.
-                    DrawStampText(versionCanvas, font, inner, boxW, boxH, fontSize);
-                    versionCanvas.Release();
+                    DrawStampText(appearanceCanvas, font, inner, boxW, boxH, fontSize);
+                    appearanceCanvas.Release();
                 }
             }
 
             var annotation = new PdfStampAnnotation(rect);
-            annotation.SetNormalAppearance(version.GetPdfObject());
+            annotation.SetNormalAppearance(appearance.GetPdfObject());
 
             // PRINT makes the stamp appear when printed. The zero-width border suppresses the
             // default annotation border.
@@ -1077,7 +1077,7 @@ namespace DravaTo
         /// image in a 150x100 box is the wider one (30000 &gt; 15000). The box becomes 300x200 with
         /// oy = 50, which centres the image vertically.
         /// </summary>
-        private static PdfSignerUtil.StampPlacement PlaceStampImage(
+        private static StampPlacement PlaceStampImage(
             float pxW, float pxH, float visualW, float visualH, int rotation)
         {
             // A box side under 1 falls back to the pixel size. This also keeps the divisions below
@@ -1113,7 +1113,7 @@ namespace DravaTo
             float formW = rotation == 90 || rotation == 270 ? boxH : boxW;
             float formH = rotation == 90 || rotation == 270 ? boxW : boxH;
 
-            return new PdfSignerUtil.StampPlacement
+            return new StampPlacement
             {
                 FormW = formW,
                 FormH = formH,
@@ -1131,7 +1131,7 @@ namespace DravaTo
         /// </summary>
         private static void DrawStampImage(
             PdfCanvas canvas, PdfImageXObject image, float pxW, float pxH,
-            int rotation, PdfSignerUtil.StampPlacement place)
+            int rotation, StampPlacement place)
         {
             switch (rotation)
             {
@@ -1313,8 +1313,7 @@ namespace DravaTo
                 {
                     // Append mode writes a new revision after the original bytes, so earlier
                     // signatures keep covering what they covered.
-                    var stamper = new StampingProperties().UseAppendMode();
-                    var signer = new PdfSigner(reader, fs, stamper);
+                    var signer = new PdfSigner(reader, fs, new StampingProperties().UseAppendMode());
 
                     // The output intent and the stamps go into the same revision, which the
                     // signature below then covers.
@@ -1324,12 +1323,12 @@ namespace DravaTo
                     for (int i = 0; i < signatures.Count; i++)
                     {
                         var sig = signatures[i];
-                        var newStamper = signer.GetDocument();
+                        var pdfDoc = signer.GetDocument();
 
                         // Stamps for pages outside 1..page count are skipped without an error.
-                        if (sig.Page >= 1 && sig.Page <= newStamper.GetNumberOfPages())
+                        if (sig.Page >= 1 && sig.Page <= pdfDoc.GetNumberOfPages())
                         {
-                            AddSignatureStamp(newStamper, sig, cert, i);
+                            AddSignatureStamp(pdfDoc, sig, cert, i);
                         }
                     }
 
